@@ -96,7 +96,14 @@ namespace Valtatia.Serial.Tests
                 }
                 using (var port = Open(async, _modem.Com1, -1))
                 {
-                    var read = Task.Run(() => port.Read(buffer, 0, buffer.Length));
+                    // The read runs on a thread of its own, and the byte goes out once it began.
+                    var started = new ManualResetEventSlim();
+                    var read = Task.Factory.StartNew(() =>
+                    {
+                        started.Set();
+                        return port.Read(buffer, 0, buffer.Length);
+                    }, TaskCreationOptions.LongRunning);
+                    started.Wait();
                     Thread.Sleep(200);
                     Assert.False(read.IsCompleted);
                     other.Write(new byte[] { 42 }, 0, 1);
