@@ -67,6 +67,7 @@ typedef struct
 
 /* The Windows code for each errno; the first row of a code is the errno FormatMessage describes. */
 static const int errors[][2] = { { 2, ENOENT }, { 5, EACCES }, { 5, EBUSY }, { 6, EBADF }, { 87, EINVAL }, { 31, EIO } };
+#define ERROR_COUNT (sizeof(errors) / sizeof(errors[0]))
 
 /* The termios rates, the highest last. */
 static const struct { uint32_t rate; speed_t speed; } rates[] = {
@@ -86,7 +87,7 @@ static COMMTIMEOUTS timeouts[MAX_HANDLES];
 static BOOL fail(int e)
 {
     errno = 31;
-    for (size_t i = 0; i < sizeof(errors) / sizeof(errors[0]); i++)
+    for (size_t i = 0; i < ERROR_COUNT; i++)
     {
         if (errors[i][1] == e)
         {
@@ -340,7 +341,7 @@ BOOL CancelIoEx(intptr_t h, const OVERLAPPED *ov)
 
 int32_t FormatMessage(uint32_t flags, const void *source, int32_t code, int32_t language, char *buffer, int32_t size, void *arguments)
 {
-    for (size_t i = 0; i < sizeof(errors) / sizeof(errors[0]); i++)
+    for (size_t i = 0; i < ERROR_COUNT; i++)
     {
         if (errors[i][0] == code)
         {
