@@ -109,11 +109,6 @@ static uint32_t get_flag(const DCB *dcb, int bit, uint32_t mask)
     return (dcb->Flags >> bit) & mask;
 }
 
-static void set_flag(DCB *dcb, int bit, uint32_t mask, uint32_t value)
-{
-    dcb->Flags = (dcb->Flags & ~(mask << bit)) | ((value & mask) << bit);
-}
-
 intptr_t CreateFile(const char *name, uint32_t access, uint32_t share, void *security, uint32_t creation, uint32_t flags, void *template_file)
 {
     char path[4096];
@@ -184,15 +179,12 @@ BOOL GetCommState(intptr_t h, DCB *dcb)
         dcb->Parity = (tio.c_cflag & CMSPAR) ? ((tio.c_cflag & PARODD) ? 3 : 4) : ((tio.c_cflag & PARODD) ? 1 : 2);
     }
     dcb->StopBits = (tio.c_cflag & CSTOPB) ? 2 : 0;
-    set_flag(dcb, F_BINARY, 1, 1);
-    set_flag(dcb, F_PARITY, 1, (tio.c_iflag & INPCK) != 0);
-    set_flag(dcb, F_OUTX, 1, (tio.c_iflag & IXON) != 0);
-    set_flag(dcb, F_INX, 1, (tio.c_iflag & IXOFF) != 0);
-    if (tio.c_cflag & CRTSCTS)
-    {
-        set_flag(dcb, F_RTS, 3, 2);
-        set_flag(dcb, F_OUTX_CTS, 1, 1);
-    }
+    /* CRTSCTS reads back as RTS handshake (2) with CTS output flow. */
+    dcb->Flags = 1u << F_BINARY
+        | ((tio.c_iflag & INPCK) ? 1u << F_PARITY : 0)
+        | ((tio.c_iflag & IXON) ? 1u << F_OUTX : 0)
+        | ((tio.c_iflag & IXOFF) ? 1u << F_INX : 0)
+        | ((tio.c_cflag & CRTSCTS) ? (2u << F_RTS) | (1u << F_OUTX_CTS) : 0);
     dcb->XonChar = tio.c_cc[VSTART];
     dcb->XoffChar = tio.c_cc[VSTOP];
     return 1;
