@@ -129,7 +129,18 @@ namespace Valtatia.Serial
                 _handle = null;
                 throw GetWin32Exception(error, "Error calling GetCommState()");
             }
-            SetDcbBaudRate(baudRate);
+            // A baud rate above the port's maximum throws here, so the handle is closed first.
+            try
+            {
+                SetDcbBaudRate(baudRate);
+            }
+            catch (ArgumentOutOfRangeException)
+            {
+                _handle?.Close();
+                _handle?.Dispose();
+                _handle = null;
+                throw;
+            }
             SetDcbParity(parity);
             SetDcbDataBits(dataBits);
             SetDcbStopBits(stopBits);

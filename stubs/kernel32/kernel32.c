@@ -9,6 +9,7 @@
 #include <stdint.h>
 #include <stdio.h>
 #include <string.h>
+#include <sys/file.h>
 #include <sys/ioctl.h>
 #include <sys/stat.h>
 #include <sys/sysmacros.h>
@@ -127,6 +128,13 @@ intptr_t CreateFile(const char *name, uint32_t access, uint32_t share, void *sec
     {
         close(fd);
         fail(EBADF);
+        return -1;
+    }
+    /* Share mode 0 keeps the port to this handle: another open fails with access denied. */
+    if (share == 0 && flock(fd, LOCK_EX | LOCK_NB) != 0)
+    {
+        close(fd);
+        fail(EACCES);
         return -1;
     }
     return fd;

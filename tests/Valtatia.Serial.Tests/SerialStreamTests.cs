@@ -58,6 +58,10 @@ namespace Valtatia.Serial.Tests
                 Assert.True(port.DtrEnable && port.RtsEnable && port.XEnable);
             }
 
+            // A baud rate above the port's maximum throws, and leaves the port free to open.
+            Assert.Throws<ArgumentOutOfRangeException>(() => Open(async, _modem.Com1, baudRate: int.MaxValue));
+            Open(async, _modem.Com1).Dispose();
+
             var error = Assert.Throws<Win32Exception>(() => Open(async, "COM9"));
             Assert.Equal(2, error.NativeErrorCode);
             Assert.StartsWith("Error calling CreateFile(). Error 0x00000002. ", error.Message);
