@@ -58,9 +58,10 @@ namespace Valtatia.Serial
 
             // Opens the port by device path so that names such as COM10 and above resolve. The
             // access mask requests read and write, share mode 0 opens it exclusively, and 3 opens
-            // only an existing device. The handle is opened without the overlapped flag, yet Read
-            // and Write below pass an OVERLAPPED.
-            _handle = NativeMethods.CreateFile(@"\\.\" + port, 0xC0000000, 0, IntPtr.Zero, 3, 0x80, IntPtr.Zero);
+            // only an existing device. 0x40000080 adds the overlapped flag to the normal attribute,
+            // so Read and Write below can wait on their OVERLAPPED and a read does not hold up a
+            // write.
+            _handle = NativeMethods.CreateFile(@"\\.\" + port, 0xC0000000, 0, IntPtr.Zero, 3, 0x40000080, IntPtr.Zero);
             if (_handle == null || _handle.IsInvalid)
             {
                 throw GetWin32Exception(Marshal.GetLastWin32Error(), "Error calling CreateFile()");
@@ -219,11 +220,13 @@ namespace Valtatia.Serial
                             _handle.SetHandleAsInvalid();
                             throw GetWin32Exception(error, "Error calling ReadFile()");
                         // Error 997 means the read is pending. It waits up to _readTimeout ms. On
-                        // timeout it cancels the I/O and returns bytesRead instead of throwing.
+                        // timeout it cancels the I/O, waits until the cancelled read has ended, so
+                        // the pins outlast it, and returns what it read instead of throwing.
                         case 997:
                             if (!_readEvent.WaitOne(_readTimeout))
                             {
                                 NativeMethods.CancelIoEx(_handle, ptrOverlap);
+                                NativeMethods.GetOverlappedResult(_handle, ptrOverlap, out bytesRead, true);
                                 return bytesRead;
                             }
                             else
@@ -239,6 +242,7 @@ namespace Valtatia.Serial
                                         throw GetWin32Exception(error, "Error calling ReadFile()");
                                     }
                                     NativeMethods.CancelIoEx(_handle, ptrOverlap);
+                                    NativeMethods.GetOverlappedResult(_handle, ptrOverlap, out bytesRead, true);
                                     return bytesRead;
                                 }
                                 return bytesRead;
@@ -294,6 +298,7 @@ namespace Valtatia.Serial
                                 {
 
                                     NativeMethods.CancelIoEx(_handle, ptrOverlap);
+                                    NativeMethods.GetOverlappedResult(_handle, ptrOverlap, out bytesWritten, true);
                                     throw new TimeoutException("Timed out writing to device");
                                 }
                                 if (!NativeMethods.GetOverlappedResult(_handle, ptrOverlap, out bytesWritten, false))

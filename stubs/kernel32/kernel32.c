@@ -6,6 +6,7 @@
 #include <errno.h>
 #include <fcntl.h>
 #include <poll.h>
+#include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <string.h>
@@ -19,6 +20,7 @@
 typedef int32_t BOOL;
 #define MAXDWORD 0xFFFFFFFFu
 #define MAX_HANDLES 65536
+#define FILE_FLAG_OVERLAPPED 0x40000000u
 
 typedef struct
 {
@@ -83,6 +85,11 @@ static const struct { uint32_t rate; speed_t speed; } rates[] = {
 #define RATE_COUNT (sizeof(rates) / sizeof(rates[0]))
 
 static COMMTIMEOUTS timeouts[MAX_HANDLES];
+/* Whether each handle was opened with FILE_FLAG_OVERLAPPED. */
+static uint8_t overlapped[MAX_HANDLES];
+/* As on Windows, ReadFile and WriteFile on a handle opened without FILE_FLAG_OVERLAPPED run one at
+ * a time: a read that waits holds up a write on the same handle. */
+static pthread_mutex_t io_locks[MAX_HANDLES] = { [0 ... MAX_HANDLES - 1] = PTHREAD_MUTEX_INITIALIZER };
 
 /* Sets errno to the Windows code for the errno e, 31 where it has none, and returns FALSE. */
 static BOOL fail(int e)
@@ -137,6 +144,7 @@ intptr_t CreateFile(const char *name, uint32_t access, uint32_t share, void *sec
         fail(EACCES);
         return -1;
     }
+    overlapped[fd] = (flags & FILE_FLAG_OVERLAPPED) != 0;
     return fd;
 }
 
@@ -280,10 +288,15 @@ static int wait_for(intptr_t h, short events, int ms)
     return n;
 }
 
-/* The handle is opened without FILE_FLAG_OVERLAPPED, so the I/O completes before the call
- * returns; with an OVERLAPPED the count also goes into its InternalHigh. */
-static BOOL complete(ssize_t n, int32_t *count, OVERLAPPED *ov)
+/* The I/O completes before the call returns, which Windows also allows on a handle opened with
+ * FILE_FLAG_OVERLAPPED; with an OVERLAPPED the count also goes into its InternalHigh. Unlocks the
+ * handle that ReadFile or WriteFile locked. */
+static BOOL complete(intptr_t h, ssize_t n, int32_t *count, OVERLAPPED *ov)
 {
+    if (!overlapped[h])
+    {
+        pthread_mutex_unlock(&io_locks[h]);
+    }
     if (n < 0)
     {
         *count = 0;
@@ -307,10 +320,14 @@ BOOL ReadFile(intptr_t h, void *buffer, int32_t size, int32_t *count, OVERLAPPED
     /* Interval MAXDWORD with both totals 0 returns what is queued; with the multiplier MAXDWORD
      * too it waits up to the constant for the first byte, 0xFFFFFFFE meaning no limit. */
     const COMMTIMEOUTS *t = &timeouts[h];
+    if (!overlapped[h])
+    {
+        pthread_mutex_lock(&io_locks[h]);
+    }
     int ms = t->ReadTotalTimeoutMultiplier == 0 && t->ReadTotalTimeoutConstant == 0 ? 0
         : t->ReadTotalTimeoutConstant == MAXDWORD - 1 ? -1 : (int)t->ReadTotalTimeoutConstant;
     int ready = wait_for(h, POLLIN, ms);
-    return complete(ready > 0 ? read((int)h, buffer, size) : ready, count, ov);
+    return complete(h, ready > 0 ? read((int)h, buffer, size) : ready, count, ov);
 }
 
 BOOL WriteFile(intptr_t h, const void *buffer, int32_t size, int32_t *count, OVERLAPPED *ov)
@@ -322,8 +339,12 @@ BOOL WriteFile(intptr_t h, const void *buffer, int32_t size, int32_t *count, OVE
     }
     /* Waits up to WriteTotalTimeoutConstant for room, 0 meaning no limit; a timeout writes nothing. */
     int ms = timeouts[h].WriteTotalTimeoutConstant == 0 ? -1 : (int)timeouts[h].WriteTotalTimeoutConstant;
+    if (!overlapped[h])
+    {
+        pthread_mutex_lock(&io_locks[h]);
+    }
     int ready = wait_for(h, POLLOUT, ms);
-    return complete(ready > 0 ? write((int)h, buffer, size) : ready, count, ov);
+    return complete(h, ready > 0 ? write((int)h, buffer, size) : ready, count, ov);
 }
 
 BOOL GetOverlappedResult(intptr_t h, const OVERLAPPED *ov, int32_t *count, BOOL wait)

@@ -69,16 +69,33 @@ namespace Valtatia.Serial.Tests
         }
 
         [Fact]
-        public void SendAndReceiveArriveWholeAndInOrder()
+        public async Task SendAndReceiveArriveWholeAndInOrder()
         {
             var data = Enumerable.Range(0, 600).Select(i => (byte)i).ToArray();
             using (var sync = Open(false, _modem.Com1, 100))
-            using (var async = Open(true, _modem.Com2, 100))
+            using (var async = Open(true, _modem.Com2, -1))
             {
                 sync.Write(data, 0, data.Length);
                 Assert.Equal(data, ReadAll(async, data.Length));
                 async.Write(data, 0, data.Length);
                 Assert.Equal(data, ReadAll(sync, data.Length));
+
+                // A read that waits on SerialAsyncNative does not hold up a write from it.
+                var started = new ManualResetEventSlim();
+                var read = Task.Factory.StartNew(() =>
+                {
+                    started.Set();
+                    return async.Read(new byte[1], 0, 1);
+                }, TaskCreationOptions.LongRunning);
+                started.Wait();
+                Thread.Sleep(200);
+                var write = Task.Run(() => async.Write(data, 0, 1));
+                var written = await Task.WhenAny(write, Task.Delay(2000)) == write;
+                sync.Write(data, 0, 1);
+                Assert.Equal(1, await read);
+                await write;
+                Assert.Equal(data.Take(1), ReadAll(sync, 1));
+                Assert.True(written);
             }
         }
 
