@@ -314,6 +314,12 @@ namespace Valtatia.Serial
                                 throw GetWin32Exception(error, "Error calling WriteFile()");
                         }
                     }
+                    // A write that ends with 0 bytes means the write timeout expired. It is thrown
+                    // here so the loop cannot spin forever.
+                    if (bytesWritten == 0)
+                    {
+                        throw new TimeoutException("Timed out writing to device");
+                    }
                     bytesToWrite -= bytesWritten;
                     offset += bytesWritten;
                 }

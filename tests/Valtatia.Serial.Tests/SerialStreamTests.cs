@@ -96,6 +96,16 @@ namespace Valtatia.Serial.Tests
                 await write;
                 Assert.Equal(data.Take(1), ReadAll(sync, 1));
                 Assert.True(written);
+
+                // An XOFF from the other end stops the output, so a write times out and does not
+                // go round for ever.
+                async.XEnable = true;
+                sync.Write(new byte[] { 0x13 }, 0, 1);
+                Thread.Sleep(200);
+                var stopped = Task.Run(() => async.Write(data, 0, 1));
+                SpinWait.SpinUntil(() => stopped.IsCompleted, 5000);
+                sync.Write(new byte[] { 0x11 }, 0, 1);
+                await Assert.ThrowsAsync<TimeoutException>(() => stopped);
             }
         }
 
