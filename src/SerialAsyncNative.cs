@@ -489,7 +489,7 @@ namespace Valtatia.Serial
 
         /// <summary>
         /// The handle is closed only if it is still open, and is set to null so that repeated
-        /// Dispose calls do nothing. The read and write events are not disposed here.
+        /// Dispose calls do nothing. The read and write events are disposed with it.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
@@ -502,6 +502,8 @@ namespace Valtatia.Serial
                 _handle.Dispose();
                 _handle = null;
             }
+            _readEvent?.Dispose();
+            _writeEvent?.Dispose();
             base.Dispose(disposing);
         }
     }
