@@ -355,7 +355,7 @@ namespace Valtatia.Serial
         {
             // Flag 1 enables parity checking for any mode except None (0). The Parity enum value
             // is stored directly as the DCB parity byte.
-            _dcb.SetDcbFlag(1, (uint)value != 0 ? 1 : 0);
+            _dcb.SetDcbFlag(1, value != Parity.None ? 1 : 0);
             _dcb.Parity = (byte)value;
         }
 

@@ -255,7 +255,7 @@ namespace Valtatia.Serial
         private void SetDcbParity(Parity value)
         {
             // Parity checking is enabled for every mode except None.
-            _dcb.SetDcbFlag(1, (uint)value != 0 ? 1 : 0);
+            _dcb.SetDcbFlag(1, value != Parity.None ? 1 : 0);
             _dcb.Parity = (byte)value;
         }
 
