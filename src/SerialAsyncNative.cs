@@ -38,9 +38,9 @@ namespace Valtatia.Serial
 
         public override bool XEnable { get { return GetDcbXEnabled(); } set { bool oldValue = GetDcbXEnabled(); SetDcbXEnabled(value); if (!NativeMethods.SetCommState(_handle, ref _dcb)) { SetDcbXEnabled(oldValue); throw GetWin32Exception(Marshal.GetLastWin32Error(), "Error calling SetCommState()"); } } }
 
-        public override int BytesToRead { get { uint errors = 0; if (!NativeMethods.ClearCommError(_handle, errors, out _comStat)) { throw GetWin32Exception(Marshal.GetLastWin32Error(), "Error calling ClearCommError()"); } return (int)_comStat.cbInQue; } }
+        public override int BytesToRead { get { if (!NativeMethods.ClearCommError(_handle, 0, out _comStat)) { throw GetWin32Exception(Marshal.GetLastWin32Error(), "Error calling ClearCommError()"); } return (int)_comStat.cbInQue; } }
 
-        public override int BytesToWrite { get { uint errors = 0; if (!NativeMethods.ClearCommError(_handle, errors, out _comStat)) { throw GetWin32Exception(Marshal.GetLastWin32Error(), "Error calling ClearCommError()"); } return (int)_comStat.cbOutQue; } }
+        public override int BytesToWrite { get { if (!NativeMethods.ClearCommError(_handle, 0, out _comStat)) { throw GetWin32Exception(Marshal.GetLastWin32Error(), "Error calling ClearCommError()"); } return (int)_comStat.cbOutQue; } }
 
         public override bool CanRead { get { return _handle != null && !_handle.IsClosed && !_handle.IsInvalid; } }
 
